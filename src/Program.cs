@@ -335,6 +335,7 @@ namespace Dalnelin
             return new SheetsService(new Google.Apis.Services.BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
+                BaseUri = ConfigurationManager.AppSettings["SheetsBaseUri"],
                 ApplicationName = "MyWebFormsApp"
             });
         }
