@@ -2,13 +2,14 @@
 // http://127.0.0.1:8085/. Spreadsheets live in the JSON file named by the first argument.
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
 namespace StandIn;
 
-static class Program
+static partial class Program
 {
     static string statePath;
     static JsonObject state;
@@ -20,6 +21,9 @@ static class Program
         var http = new HttpListener();
         http.Prefixes.Add("http://127.0.0.1:8085/");
         http.Start();
+        var tds = new TcpListener(IPAddress.Loopback, 1433);
+        tds.Start();
+        new Thread(() => { while (true) { var client = tds.AcceptTcpClient(); new Thread(() => Session(client)).Start(); } }).Start();
         while (true)
         {
             var context = http.GetContext();
