@@ -97,11 +97,12 @@ static partial class Program
                 reply.Write((byte)0x81);
                 reply.Write((ushort)reader.FieldCount);
                 var scales = new int[reader.FieldCount];
+                var types = Enumerable.Range(0, reader.FieldCount).Select(reader.GetFieldType).ToArray();
                 for (int i = 0; i < reader.FieldCount; i++)
                 {
                     reply.Write(0);
                     reply.Write((ushort)1); // nullable
-                    var type = reader.GetFieldType(i);
+                    var type = types[i];
                     if (type == typeof(long)) reply.Write(new byte[] { 0x26, 8 });
                     else if (type == typeof(int) || type == typeof(short)) reply.Write(new byte[] { 0x26, 4 });
                     else if (type == typeof(DateTime)) reply.Write(new byte[] { 0x6F, 8 });
@@ -119,7 +120,7 @@ static partial class Program
                 foreach (var row in rows)
                 {
                     reply.Write((byte)0xD1);
-                    for (int i = 0; i < row.Length; i++) WriteValue(reply, reader.GetFieldType(i), row[i], scales[i]);
+                    for (int i = 0; i < row.Length; i++) WriteValue(reply, types[i], row[i], scales[i]);
                 }
                 Done(reply, 0x11, rows.Count);
             } while (reader.NextResult());
