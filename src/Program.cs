@@ -196,7 +196,7 @@ namespace Dalnelin
         static void CreateSheetIfNotExists(string sheetName)
         {
             string spreadsheetId = "YOUR_SPREADSHEET_ID";
-            var service = GetGoogleSheetService();
+            using var service = GetGoogleSheetService();
 
             var spreadsheet = service.Spreadsheets.Get(spreadsheetId).Execute();
             // A tab whose title differs only in case counts as existing, and nothing is added.
@@ -227,10 +227,10 @@ namespace Dalnelin
         static void AddHeadersIfMissing(string sheetName, IList<object> headers)
         {
             string spreadsheetId = "YOUR_SPREADSHEET_ID";
-            var service = GetGoogleSheetService();
+            using var service = GetGoogleSheetService();
 
             // Any value already in row 1 counts as a header row, and then nothing is written.
-            string range = $"{sheetName}!A1:Z1";
+            string range = $"'{sheetName}'!A1:Z1";
             var response = service.Spreadsheets.Values.Get(spreadsheetId, range).Execute();
 
             if (response.Values == null || response.Values.Count == 0)
@@ -240,7 +240,7 @@ namespace Dalnelin
                     Values = new List<IList<object>> { headers }
                 };
 
-                var updateRequest = service.Spreadsheets.Values.Update(valueRange, spreadsheetId, $"{sheetName}!A1");
+                var updateRequest = service.Spreadsheets.Values.Update(valueRange, spreadsheetId, $"'{sheetName}'!A1");
                 // RAW stores the header text as typed, without parsing it as numbers or formulas.
                 updateRequest.ValueInputOption =
                     SpreadsheetsResource.ValuesResource.UpdateRequest.ValueInputOptionEnum.RAW;
@@ -252,7 +252,7 @@ namespace Dalnelin
         static void FormatHeaderRow(string sheetName)
         {
             string spreadsheetId = "YOUR_SPREADSHEET_ID";
-            var service = GetGoogleSheetService();
+            using var service = GetGoogleSheetService();
 
             var spreadsheet = service.Spreadsheets.Get(spreadsheetId).Execute();
             // This match is case-sensitive, unlike the lookup in CreateSheetIfNotExists. A tab
@@ -343,7 +343,7 @@ namespace Dalnelin
         static void DeleteSheetIfExists(string sheetName)
         {
             string spreadsheetId = "YOUR_SPREADSHEET_ID";
-            var service = GetGoogleSheetService();
+            using var service = GetGoogleSheetService();
 
             // Get all sheets in spreadsheet
             var spreadsheet = service.Spreadsheets.Get(spreadsheetId).Execute();
@@ -379,9 +379,9 @@ namespace Dalnelin
             string spreadsheetId = "YOUR_SPREADSHEET_ID";
             // The target is the static tempsheetName rather than a parameter, so rows always go to
             // the tab for the current run's hour.
-            string range = tempsheetName + "!A:Z";
+            string range = "'" + tempsheetName + "'!A:Z";
 
-            var service = GetGoogleSheetService();
+            using var service = GetGoogleSheetService();
 
             var valueRange = new ValueRange();
 

@@ -111,11 +111,14 @@ static partial class Program
         return new JsonObject { ["spreadsheetId"] = id };
     }
 
-    // A1 ranges as Program.cs builds them: "Title!A1:Z1", "Title!A1", "Title!A:Z".
+    // A1 ranges as Program.cs builds them: "'Title'!A1:Z1", "'Title'!A1", "'Title'!A:Z".
+    // A title with spaces or special characters must be single-quoted.
     static JsonNode Values(JsonArray sheets, string method, string range, bool append, string body)
     {
         int bang = range.LastIndexOf('!');
-        var sheet = Find(sheets, bang < 0 ? range : range[..bang]) ?? throw new Exception("Unable to parse range: " + range);
+        string title = bang < 0 ? range : range[..bang];
+        title = Regex.IsMatch(title, "^'.+'$") ? title[1..^1].Replace("''", "'") : Regex.IsMatch(title, @"^\w+$") ? title : null;
+        var sheet = Find(sheets, title) ?? throw new Exception("Unable to parse range: " + range);
         var a1 = Regex.Match(bang < 0 ? "" : range[(bang + 1)..], @"^([A-Z]*)(\d*)(?::([A-Z]*)(\d*))?$");
         int col = Column(a1.Groups[1].Value, 0), row = a1.Groups[2].Value == "" ? 0 : int.Parse(a1.Groups[2].Value) - 1;
         int lastCol = a1.Groups[3].Success ? Column(a1.Groups[3].Value, int.MaxValue) : a1.Groups[1].Value == "" ? int.MaxValue : col;
