@@ -42,30 +42,28 @@ namespace Dalnelin
                 googlesheetdataupdate();
 
 
-                string currentdates;
-                string lastdatehrs;
-                string[] lists = new string[] { "GM-" };
+                string lastdate01hrs;
+                string lastdate07hrs;
+                string[] prefixes = new string[] { "GM-" };
 
                 DateTime now = DateTime.Now;
                 now = now.AddDays(-1);
                 // The deletion titles are yesterday's date with fixed hours. A run on 15/06/2026
                 // deletes "GM-14/06/2026 07:00" and "GM-14/06/2026 01:00", and a tab made at any
                 // other hour is kept.
-                currentdates = now.ToString("dd/MM/yyyy 01:00");
+                lastdate01hrs = now.ToString("dd/MM/yyyy 01:00");
 
                 now = DateTime.Now;
                 now = now.AddDays(-1);
-                lastdatehrs = now.ToString("dd/MM/yyyy 07:00");
+                lastdate07hrs = now.ToString("dd/MM/yyyy 07:00");
 
 
 
-                // The loop variable is only the title prefix and hides the static field of the
-                // same name inside this block.
-                foreach (string currentdate in lists)
+                foreach (string prefix in prefixes)
                 {
-                    string sheetName = currentdate + lastdatehrs;
+                    string sheetName = prefix + lastdate07hrs;
                     DeleteSheetIfExists(sheetName);
-                    sheetName = currentdate + currentdates;
+                    sheetName = prefix + lastdate01hrs;
                     DeleteSheetIfExists(sheetName);
                 }
                 Log("Google Sheet Previous Sheets Deleted successfully.");
